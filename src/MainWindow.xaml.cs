@@ -24,6 +24,24 @@ namespace RalneVan.SecurityPatch.Tls
 
         #endregion Fields
 
+        #region Constructors
+
+        public MainWindow()
+        {
+            InitializeComponent();
+
+            // Ctrl+L switches to the next language, Ctrl+O keeps the window open after Install or
+            // Undo.
+            CommandBindings.Add(new CommandBinding(NextLanguageCommand, nextLanguage_Execute));
+            InputBindings.Add(new KeyBinding(NextLanguageCommand, Key.L, ModifierKeys.Control));
+            CommandBindings.Add(new CommandBinding(StaysOpenCommand, staysOpen_Execute));
+            InputBindings.Add(new KeyBinding(StaysOpenCommand, Key.O, ModifierKeys.Control));
+
+            initLanguage();
+        }
+
+        #endregion Constructors
+
         public RoutedCommand NextLanguageCommand { get; } = new RoutedCommand();
 
         public RoutedCommand StaysOpenCommand { get; } = new RoutedCommand();
