@@ -75,8 +75,8 @@ namespace RalneVan.SecurityPatch.Tls
             {
                 return ".NET 4.5";
             }
-            // A missing value (-1) falls through to ".NET 4.0"; only a registry failure (-2)
-            // reports "Unknown".
+            // A missing value (Version400) falls through to ".NET 4.0"; only a registry failure
+            // (VersionUnknown) reports "Unknown".
             if (releaseKey == VersionUnknown)
             {
                 return "Unknown";
@@ -94,15 +94,15 @@ namespace RalneVan.SecurityPatch.Tls
                 using (var v45 = key.OpenSubKey(PATH))
                 {
                     object releaseKey = v45?.GetValue(KEY);
-                    // A missing value returns -1, the Version400 sentinel.
-                    return releaseKey != null ? (int)releaseKey : -1;
+                    // A missing value returns the Version400 sentinel.
+                    return releaseKey != null ? (int)releaseKey : Version400;
                 }
             }
             catch
             {
-                // Any failure (access denied, unexpected value type) becomes -2, the
-                // VersionUnknown sentinel.
-                return -2;
+                // Any failure (access denied, unexpected value type) becomes the VersionUnknown
+                // sentinel.
+                return VersionUnknown;
             }
         }
     }
