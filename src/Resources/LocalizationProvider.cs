@@ -50,8 +50,6 @@ namespace RalneVan.SecurityPatch.Tls.Resources
             // With the fallback, the date is formatted with English culture so it matches the
             // English text around it.
             string oldTlsOffDateText = shouldUseDefaultCulture ? oldTlsOffDate.ToString(dateFormat, new CultureInfo(DEFAULT_CULTURE_NAME)) : oldTlsOffDate.ToString(dateFormat);
-            string _description1 = string.Format(description1, oldTlsOffDateText);
-            string _description2 = string.Format(description2, oldTlsOffDateText);
 
             string installSteps = GetResource("InstallSteps", currentLanguageName);
             string installCommand = GetResource(nameof(InstallCommand), currentLanguageName);
@@ -60,19 +58,18 @@ namespace RalneVan.SecurityPatch.Tls.Resources
 
             string footer = GetResource(nameof(Footer), currentLanguageName);
             string undoCommand = GetResource(nameof(UndoCommand), currentLanguageName);
-            string _footer = string.Format(footer, undoCommand);
 
             return new LocalizationProvider
             {
                 Title = title_cur,
                 Header = GetResource(nameof(Header), currentLanguageName),
-                Description1 = _description1,
-                Description2 = _description2,
+                Description1 = string.Format(description1, oldTlsOffDateText),
+                Description2 = string.Format(description2, oldTlsOffDateText),
                 LearnMore = GetResource(nameof(LearnMore), currentLanguageName),
                 Steps = steps[0],
                 Step1 = steps[1].Remove(0, 3),
                 Step2 = steps[2].Remove(0, 3),
-                Footer = _footer,
+                Footer = string.Format(footer, undoCommand),
                 InstallCommand = installCommand,
                 UndoCommand = undoCommand,
                 InstallSuccessully = GetResource(nameof(InstallSuccessully), currentLanguageName),
